@@ -1,0 +1,506 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Windows.Forms;
+
+using Microsoft.Win32.SafeHandles;
+
+namespace GenericHid {
+    /// <summary>
+    /// Talks to the flash device through HID feature reports. Each command fills MessageBuffer, and
+    /// Execute sends it and polls until the first reply byte is below CMD_MIN. FindTheHid must
+    /// succeed first, because it sets MaxDataLen and BlockSize for Read and Write.
+    /// </summary>
+    class CMLCommander {
+        public const string conResultLogFileName = @"Results_Log_File.txt";
+        public const string conResultFileName    = @"Result_Report_File.txt";
+
+        public const byte CMD_MIN                       = 0x80;
+        public const byte CMD_GET_DEVICE_INFO           = 0x81;
+        public const byte CMD_FLASH_BLOCK_OPERATION     = 0x82;
+        public const byte CMD_SET_GET_TEMPBUF_WRITE_ADDRESS = 0x83;
+        public const byte CMD_TEMPBUF_SEQUENTIAL_WRITE  = 0x84;
+        public const byte CMD_TEMPBUF_SEQUENTIAL_READ   = 0x85;
+
+        public const byte ERR_OK                        = 0x00;
+        public const byte ERR_INVALID_ADDRESS           = 0x01;
+        public const byte ERR_WRONG_PASSWORD            = 0x02;
+        public const byte ERR_INVALID_PARAMETER         = 0x03;
+        public const byte ERR_WRITE_ERROR               = 0x04;
+        public const byte ERR_READ_ERROR                = 0x05;
+        public const byte ERR_UNKNOWN_COMMAND           = 0x06;
+        public const byte ERR_TIMEOUT                   = 0x30;
+        public const byte ERR_NO_FEATURE_SUPPORT        = 0x31;
+
+        /// <summary>
+        /// MessageBuffer and ResponseBuffer have this size. Each command sets only the bytes it
+        /// uses; the other bytes keep values from earlier commands and are sent as well.
+        /// </summary>
+        private const int MAX_PACKET_LENGTH = 8;
+        private const int MAX_RESPONSE_TIME = 2000; // 2sec
+        private const int BLOCK_SIZE_UNIT = 8;
+
+        private FileStream fileStreamDeviceData = null;
+        private Microsoft.Win32.SafeHandles.SafeFileHandle hidHandle;
+
+        public bool myDeviceDetected = false;
+        public string myDevicePathName;
+        private IntPtr NotifyForm;
+        public IntPtr deviceNotificationHandle;
+        private int MaxDataLen = 0;
+        private Guid HidGuid;
+        private byte[] MessageBuffer = null;
+        private byte[] ResponseBuffer = null;
+        private byte ErrorCode;
+        private ushort WriteAddress;
+
+        public ushort PartNumber;
+        public byte Version;
+        public byte Revision;
+
+        public long BlockSize;
+        public long DataStartAddress;
+        public long DataSize;
+        /// <summary>
+        /// 2 * 1024 + 512 = 2560 bytes, used when the device reports a data size of zero blocks.
+        /// </summary>
+        const long DefaultDataSize = 2 * 1024 + 512;
+
+
+        /// <summary>
+        /// Opened for append when the object is constructed. ResultFile below uses a plain
+        /// StreamWriter, which replaces any existing report file on each construction.
+        /// </summary>
+        public StreamWriter ResultLogFile = File.AppendText(conResultLogFileName);
+        public StreamWriter ResultFile = new StreamWriter(conResultFileName);
+
+        Debugging MyDebugging = new Debugging();
+        public DeviceManagement MyDeviceManagement = new DeviceManagement();
+        Hid MyHid = new Hid();
+
+        byte ReportID = 0x00;
+        byte[] ReadData = new byte[MAX_PACKET_LENGTH];
+
+        /// <summary>
+        /// These numbers go to the device in byte 5 of a block operation, so they must not be
+        /// renumbered.
+        /// </summary>
+        public enum FlashOperation { GetInfo=0, Write=1, Read=2 }
+
+
+        public CMLCommander() {
+            MessageBuffer = new byte[MAX_PACKET_LENGTH];
+            ResponseBuffer = new byte[MAX_PACKET_LENGTH];
+        }
+        public void Init(IntPtr notify) {
+            NotifyForm = notify;
+        }
+        /// <summary>
+        /// Copies length bytes from device address startAddr into buffer, starting at index.
+        /// Addresses are cut to 16 bits, so startAddr + length must stay below 65536, and the block
+        /// index must fit in a byte. Each block is selected with the Read operation and then read
+        /// from the temporary buffer in chunks.
+        /// </summary>
+        public bool Read(long startAddr, long length, byte[] buffer, long index) {
+            byte blockID;
+            byte readAddr;
+            byte len;
+
+            ushort end_address = (ushort)(startAddr + length);
+            while (startAddr < end_address) {
+                blockID = (byte)(startAddr / BlockSize);  //Select the block
+                CmdFlashBlockOperation(blockID, FlashOperation.Read);
+                
+                readAddr = (byte)(startAddr % BlockSize);    //Get the start address in the block
+
+                bool done = false;
+                while (done == false) {
+                    // A reply carries one status byte before the data, so a chunk holds at most
+                    // MaxDataLen - 1 bytes. A 9-byte feature report gives MaxDataLen 8 and 7-byte
+                    // chunks. The inner loop ends at the block end or at end_address, whichever
+                    // comes first.
+                    if ((BlockSize - readAddr) > (MaxDataLen - 1))
+                        len = (byte)(MaxDataLen - 1);
+                    else {
+                        len = (byte)(BlockSize - readAddr);
+                        done = true;
+                    }
+
+                    if ((startAddr + len) > end_address) {
+                        len = (byte)(end_address - startAddr + 1);
+                        done = true;
+                    }
+
+                    CmdTempBufSequentialRead(readAddr, len);
+                    // ReadData holds only the latest chunk, so it is copied out before the next
+                    // command.
+                    for (int i = 0; i < len; i++) buffer[index + i] = ReadData[i];
+
+                    readAddr += len;
+                    index += len;
+                    startAddr += len;
+                }
+            }
+
+            ResultFile.WriteLine("Read Completed.");
+
+            return true;
+        }
+        /// <summary>
+        /// Copies length bytes from buffer, starting at index, to device address startAddr one
+        /// block at a time. For each block it selects the block, sets the temporary buffer write
+        /// offset, sends the chunks, then commits the block with the Write operation.
+        /// </summary>
+        public bool Write(long startAddr, long length, byte[] buffer, long index) {
+            byte blockId;
+            byte writeAddr;
+            byte len;
+
+            ushort end_address = (ushort)(startAddr + length);
+            while (startAddr < end_address) {
+                blockId = (byte)(startAddr / BlockSize);
+                CmdFlashBlockOperation(blockId, FlashOperation.Read);    //Select the block
+                writeAddr = (byte)(startAddr % BlockSize);
+                CmdSetTempBufWriteAddr(writeAddr);
+
+                bool done = false;
+                while (done == false) {
+                    // A write request uses one byte for the command and one for the length, so a
+                    // chunk holds MaxDataLen - 2 bytes. With MaxDataLen 8 that is 6 bytes.
+                    if ((BlockSize - writeAddr) > (MaxDataLen - 2))
+                        len = (byte)(MaxDataLen - 2);
+                    else {
+                        len = (byte)(BlockSize - writeAddr);
+                        done = true;
+                    }
+
+                    if ((startAddr + len) > end_address) {
+                        len = (byte)(end_address - startAddr + 1);
+                        done = true;
+                    }
+
+                    CmdTempBufSequentialWrite(len, buffer, index);   //Send it to Temp Buffer
+                    writeAddr += len;
+
+                    // After each chunk the device replies with its write offset, which must equal
+                    // the local offset (6 after a first 6-byte chunk from offset 0). On a mismatch
+                    // the method returns false before the commit, so that block is not written to
+                    // flash by this call.
+                    if (WriteAddress != writeAddr) return false;
+                    index += len;
+                    startAddr += len;
+                }
+                CmdFlashBlockOperation(blockId, FlashOperation.Write);   //Write data from Temp Buffer to Flash
+            }
+
+            ResultFile.WriteLine("Write Completed.");
+
+            return true;
+        }
+
+        /// <summary>
+        /// Reply bytes 1 and 2 hold the part number low byte first: 0x34, 0x12 gives 0x1234. Byte 3
+        /// is the version in hundredths.
+        /// </summary>
+        public bool CmdGetDeviceInfo() {
+            MessageBuffer[0] = CMD_GET_DEVICE_INFO;
+
+            bool success = Execute();
+            if (success) {
+                Version = ResponseBuffer[3];
+                Revision = ResponseBuffer[4];
+                PartNumber = (ushort)(ResponseBuffer[2] * 256 + ResponseBuffer[1]);
+            }
+            return success;
+        }
+        /// <summary>
+        /// Bytes 1 and 2 are a fixed pair sent with every block operation. GetInfo always names
+        /// block 0 and, on success, loads the memory layout from the reply.
+        /// </summary>
+        public bool CmdFlashBlockOperation(byte blockID, FlashOperation operation) {
+            MessageBuffer[0] = CMD_FLASH_BLOCK_OPERATION;
+            MessageBuffer[1] = 0x53;
+            MessageBuffer[2] = 0x6B;
+            if (operation == FlashOperation.GetInfo)
+                MessageBuffer[3] = 0x00;
+            else
+                MessageBuffer[3] = blockID;
+            MessageBuffer[4] = 0x00;
+            MessageBuffer[5] = (byte)operation;
+
+            bool success = Execute();
+
+            if (success && operation == FlashOperation.GetInfo) {
+                // The block size comes in units of 8 bytes, so 16 gives 128. Read and Write divide
+                // by it, so it must be set before they run.
+                BlockSize = ResponseBuffer[1] * BLOCK_SIZE_UNIT;
+
+                // If reply bytes 2 and 3 equal the bytes sent there (0x6B, 0x00), the device gave
+                // no layout, and DataStartAddress and DataSize keep their earlier values.
+                if (ResponseBuffer[2] != 0x6B || ResponseBuffer[3] != 0x00) {
+                    // Start and size are counted in blocks. With 128-byte blocks, bytes 2 and 3 of
+                    // 4 and 0 give start 512, and byte 4 of 20 gives 2560 bytes.
+                    DataStartAddress = (ResponseBuffer[3] * 256 + ResponseBuffer[2]) * BlockSize;
+                    if (ResponseBuffer[4] != 0x00)
+                        DataSize = ResponseBuffer[4] * BlockSize;
+                    else
+                        DataSize = DefaultDataSize;
+                }
+            }
+            return success;
+        }
+        /// <summary>
+        /// The device returns the write offset it accepted; Write checks later replies against its
+        /// own offset.
+        /// </summary>
+        public bool CmdSetTempBufWriteAddr(byte writeAddress) {
+            MessageBuffer[0] = CMD_SET_GET_TEMPBUF_WRITE_ADDRESS;
+            MessageBuffer[1] = writeAddress;
+            MessageBuffer[2] = 0x00;
+
+            bool success = Execute();
+            if (success) {
+                WriteAddress = ResponseBuffer[1];    //Should be the same as writeAddress
+            }
+
+            return success;
+        }
+        /// <summary>
+        /// Data starts at message byte 2, after the command and the length.
+        /// </summary>
+        public bool CmdTempBufSequentialWrite(byte length, byte[] buffer, long index) {
+            MessageBuffer[0] = CMD_TEMPBUF_SEQUENTIAL_WRITE;
+            MessageBuffer[1] = length;
+            for (int i = 0; i < length; i++) {
+                MessageBuffer[2 + i] = buffer[index + i];
+            }
+
+            bool success = Execute();
+            if (success) {
+                WriteAddress = ResponseBuffer[1];
+            }
+            return success;
+        }
+        public bool CmdTempBufSequentialRead(byte readAddress, byte length) {
+            MessageBuffer[0] = CMD_TEMPBUF_SEQUENTIAL_READ;
+            MessageBuffer[1] = length;
+            MessageBuffer[2] = readAddress;
+
+            bool success = Execute();
+            if (success) {
+                for (int i = 0; i < length; i++) ReadData[i] = ResponseBuffer[1 + i];
+            }
+
+            return success;
+        }
+        /// <summary>
+        /// Sends MessageBuffer as one feature report and polls for up to MAX_RESPONSE_TIME ms for
+        /// the reply. No feature reports, a failed send or a timeout closes the device, which
+        /// leaves myDeviceDetected false until FindTheHid runs again. Exceptions are reported and
+        /// return false.
+        /// </summary>
+        public bool Execute() {
+            byte[] OutputReportBuffer = null;
+            byte[] InputReportBuffer = null;
+            bool success = false;
+            byte i;
+
+            try {
+                ErrorCode = ERR_OK;
+                //-----------------------------------------------------
+                //Send Report
+                if (MyHid.Capabilities.FeatureReportByteLength <= 0) {
+                    CloseCommunications();
+                    ErrorCode = ERR_NO_FEATURE_SUPPORT;
+                    return false;
+                }
+
+                OutputReportBuffer = new Byte[MyHid.Capabilities.FeatureReportByteLength];
+                InputReportBuffer = new Byte[MyHid.Capabilities.FeatureReportByteLength];
+
+                for (i = 0; i < OutputReportBuffer.Length; i++) {
+                    OutputReportBuffer[i] = 0;
+                    InputReportBuffer[i] = 0;
+                }
+
+                // First byte is report ID
+                OutputReportBuffer[0] = ReportID;
+
+                // Next bytes are the report data
+                for (i = 1; i < Math.Min(OutputReportBuffer.Length, (MessageBuffer.Length + 1)); i++)
+                    OutputReportBuffer[i] = MessageBuffer[i - 1];
+
+                success = MyHid.SendFeatureReport(hidHandle, OutputReportBuffer);
+                if (success == false) {
+                    CloseCommunications();
+                    ErrorCode = ERR_TIMEOUT;
+                    return false;
+                }
+
+                // After a flash write the thread busy-waits 10 ms before the first poll, which
+                // blocks the caller.
+                if (MessageBuffer[0] == CMD_FLASH_BLOCK_OPERATION && MessageBuffer[5] == (byte)FlashOperation.Write) {
+                    DateTime startingTime = DateTime.Now;
+                    while ((DateTime.Now - startingTime).TotalMilliseconds < 10) ;   //Wait 10 msec
+                }
+
+                // first byte of a console message is CMD
+                DateTime startTime = DateTime.Now;
+                // Starting at CMD_MIN makes the loop poll at least once and keeps the previous
+                // reply from counting as the answer.
+                ResponseBuffer[0] = CMD_MIN;
+                while (ResponseBuffer[0] >= CMD_MIN && (DateTime.Now - startTime).TotalMilliseconds < MAX_RESPONSE_TIME) {
+                    // GetFeatureReport overwrites the whole buffer, including the report ID byte,
+                    // so the ID is reset before every poll.
+                    InputReportBuffer[0] = ReportID; // always must set this first
+                    success = MyHid.GetFeatureReport(hidHandle, ref InputReportBuffer);
+                    if (success == true) {
+                        for (i = 1; i < InputReportBuffer.Length; i++) {
+                            ResponseBuffer[i - 1] = InputReportBuffer[i];
+                        }
+                        // ErrorCode takes the second byte of the last successful poll.
+                        ErrorCode = ResponseBuffer[1];
+                    }
+                }
+
+                if (ResponseBuffer[0] >= CMD_MIN) {
+                    CloseCommunications();
+                    ErrorCode = ERR_TIMEOUT;
+                    return false;
+                }
+
+                return true;
+            }
+            catch (Exception ex) {
+                Common.HandleException("Commander:" + MethodBase.GetCurrentMethod(), ex);
+                return false;
+            }
+        }
+        /// <summary>
+        /// Tries each HID path, at most 128. It keeps the first one whose feature report is 7 to 72
+        /// bytes and that answers both CmdGetDeviceInfo and the GetInfo block operation. Paths that
+        /// fail are closed. Exceptions are reported and rethrown.
+        /// </summary>
+        public bool FindTheHid(Device[] DeviceList) {
+            const int NumberOfHIDsToControl = 128;
+            bool deviceFound = false;
+            string[] devicePathName = new string[NumberOfHIDsToControl];
+            string EventMessage = "";
+            Guid HidGuid = Guid.Empty;
+            int MemberIndex = 0;
+            bool success = false;
+
+            try {
+                myDeviceDetected = false;
+                CloseCommunications();
+
+                HidGuid = System.Guid.Empty;
+                Hid.HidD_GetHidGuid(ref HidGuid);
+                EventMessage = "GetHidGuid";
+                Debug.WriteLine(MyDebugging.ResultOfAPICall(EventMessage));
+                Debug.WriteLine("  GUID for system HIDs: " + HidGuid.ToString());
+
+                success = MyDeviceManagement.FindDeviceFromGuid(HidGuid, ref devicePathName);
+
+                if (success) {
+                    MemberIndex = 0;
+                    do {
+                        if (devicePathName[MemberIndex] != null) {
+                            String lpFileName = devicePathName[MemberIndex];
+                            // The opened path is cut before "\kbd", but myDevicePathName keeps the
+                            // full path, and notification registration uses that full path.
+                            int i = devicePathName[MemberIndex].IndexOf("\\kbd");
+                            if (i > 0) {
+                                lpFileName = devicePathName[MemberIndex].Substring(0, i);
+                            }
+                            // The returned device path can be passed to CreateFile.  
+                            hidHandle = FileIO.CreateFile(lpFileName, 0, FileIO.FILE_SHARE_READ | FileIO.FILE_SHARE_WRITE,
+                                                            IntPtr.Zero, FileIO.OPEN_EXISTING, 0, 0);
+                            EventMessage = "CreateFile";
+                            Debug.WriteLine(MyDebugging.ResultOfAPICall(EventMessage));
+                            Debug.WriteLine("  Returned handle: " + hidHandle.ToString());
+
+                            if (!hidHandle.IsInvalid) {
+                                MyHid.DeviceAttributes.Size = Marshal.SizeOf(MyHid.DeviceAttributes);
+                                deviceFound = Hid.HidD_GetAttributes(hidHandle, ref MyHid.DeviceAttributes);
+                                if (deviceFound) {
+                                    Debug.WriteLine("  HIDD_ATTRIBUTES structure filled without error.");
+                                    Debug.WriteLine("  Structure size: " + MyHid.DeviceAttributes.Size);
+                                    Debug.WriteLine("  Vendor ID: " + Convert.ToString(MyHid.DeviceAttributes.VendorID, 16));
+                                    Debug.WriteLine("  Product ID: " + Convert.ToString(MyHid.DeviceAttributes.ProductID, 16));
+                                    Debug.WriteLine("  Version Number: " + Convert.ToString(MyHid.DeviceAttributes.VersionNumber, 16));
+
+                                    MyHid.Capabilities = MyHid.GetDeviceCapabilities(hidHandle);
+                                    // The range is 8 - 1 = 7 up to 8 - 1 + 1 + 4 * 16 = 72 bytes.
+                                    // MaxDataLen leaves out the report ID byte.
+                                    if (MyHid.Capabilities.FeatureReportByteLength >= (MAX_PACKET_LENGTH - 1)
+                                        && MyHid.Capabilities.FeatureReportByteLength <= (MAX_PACKET_LENGTH - 1 + 1 + 4 * 16)) {
+                                        MaxDataLen = MyHid.Capabilities.FeatureReportByteLength - 1;
+                                        myDevicePathName = devicePathName[MemberIndex];
+                                        // Capabilities and hidHandle must be set before these
+                                        // commands, because Execute sizes its reports from
+                                        // Capabilities and sends on hidHandle.
+                                        deviceFound = CmdGetDeviceInfo();
+                                        if (deviceFound) {
+                                            deviceFound = CmdFlashBlockOperation(0, FlashOperation.GetInfo);
+                                            if (deviceFound) {
+                                                myDeviceDetected = true;
+                                                Debug.WriteLine("  My device detected");
+                                            }
+                                        }
+                                    }
+                                    if (!myDeviceDetected) {
+                                        hidHandle.Close();
+                                    }
+                                }
+                                else {
+                                    Debug.WriteLine("  Error in filling HIDD_ATTRIBUTES structure.");
+                                    myDeviceDetected = false;
+                                    hidHandle.Close();
+                                }
+                            }
+                        }
+                        MemberIndex = MemberIndex + 1;
+                    } while (!((myDeviceDetected || (MemberIndex == devicePathName.Length))));
+                }
+
+                return myDeviceDetected;
+            }
+            catch (Exception ex) {
+                Common.HandleException("Commander:" + MethodBase.GetCurrentMethod(), ex);
+                throw;
+            }
+        }
+        public void CloseCommunications() {
+            if (fileStreamDeviceData != null) {
+                fileStreamDeviceData.Close();
+            }
+            if (hidHandle != null && !hidHandle.IsInvalid) {
+                hidHandle.Close();
+            }
+            myDeviceDetected = false;
+
+        }
+        /// <summary>
+        /// Returns false without registering unless a device is detected. Any earlier registration
+        /// is stopped first, so only one stays active.
+        /// </summary>
+        public bool RegisterForDeviceNotifications(IntPtr formHandle, ref IntPtr deviceNotificationHandle) {
+            bool success = false;
+            if (myDeviceDetected) {
+                if (deviceNotificationHandle != IntPtr.Zero)
+                    MyDeviceManagement.StopReceivingDeviceNotifications(deviceNotificationHandle);
+                success = MyDeviceManagement.RegisterForDeviceNotifications(myDevicePathName, formHandle, HidGuid, ref deviceNotificationHandle);
+            }
+            return success;
+        }
+        public void DeviceInfoToString() {
+            ResultFile.WriteLine("PartNo: " + PartNumber.ToString("X"));
+            // Version is stored in hundredths, so 123 prints as 1.23.
+            ResultFile.WriteLine("Version: " + ((float)Version / 100).ToString("F"));
+            ResultFile.WriteLine("Revision: " + Revision.ToString("D"));
+        }
+    }
+}
