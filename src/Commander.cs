@@ -124,7 +124,7 @@ namespace GenericHid
 
                     if((startAddr + len) > end_address)
                     {
-                        len = (byte)(end_address - startAddr+1);
+                        len = (byte)(end_address - startAddr);
                         done = true;
                     }
 
@@ -177,7 +177,7 @@ namespace GenericHid
 
                     if((startAddr + len) > end_address)
                     {
-                        len = (byte)(end_address - startAddr+1);
+                        len = (byte)(end_address - startAddr);
                         done = true;
                     }
 
@@ -381,7 +381,6 @@ namespace GenericHid
             bool deviceFound = false;
             string[]  devicePathName = new string[NumberOfHIDsToControl];
             string EventMessage = "";
-            Guid HidGuid = Guid.Empty;
             int MemberIndex = 0;
             bool success = false;
 
