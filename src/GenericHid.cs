@@ -14,6 +14,15 @@ namespace GenericHid
 
         internal static string AppVersion = "1.32.1";
 
+        /// <summary>
+        /// The supported device, with the layout used until the device reports its own. Both the
+        /// window and the command line use it.
+        /// </summary>
+        internal static Device[] DeviceList = new Device[] {
+            new Device { VendorID = 0x1209, ProductID = 0x0001,
+                         DefaultBlockSize = 128, DefaultDataStartAddress = 512, DefaultDataSize = 2560 }
+        };
+
         #endregion
 
         #region Functions
