@@ -83,5 +83,12 @@ namespace GenericHid.Tests
             Assert.StartsWith("CMLProgrammerVersion: ", lines[0]);
             Assert.StartsWith("DateTime: ", lines[1]);
         }
+
+        [Fact]
+        public void ReadInputsJoinsTheArgumentsAfterTheSwitch()
+        {
+            Assert.Equal("dir/my file.bin", GenericHid.ReadInputs(new[] { "/P", "my", "file.bin" }, "dir/"));
+            Assert.Throws<IndexOutOfRangeException>(() => GenericHid.ReadInputs(new string[0], ""));
+        }
     }
 }
