@@ -196,13 +196,22 @@ int32_t HidP_GetCaps(const struct device *preparsed, HIDP_CAPS *caps)
 
 BOOL HidD_FreePreparsedData(const struct device *preparsed) { return TRUE; }
 
-BOOL HidD_SetFeature(HANDLE handle, const uint8_t *report, uint32_t length)
+/* Only the flash device has feature reports: report ID 0 and the full report length. */
+static int is_flash_report(HANDLE handle, const uint8_t *report, uint32_t length)
 {
     int i = device_of(handle);
-    if (i < 0 || length != devices[i].feature || i != FLASH_DEVICE || report[0] != 0) {
-        if (i >= 0) errno = ERROR_INVALID_PARAMETER;
+    if (i < 0) return FALSE;
+    if (i != FLASH_DEVICE || length != REPORT_LENGTH || report[0] != 0) {
+        errno = ERROR_INVALID_PARAMETER;
         return FALSE;
     }
+    return TRUE;
+}
+
+BOOL HidD_SetFeature(HANDLE handle, const uint8_t *report, uint32_t length)
+{
+    if (!is_flash_report(handle, report, length))
+        return FALSE;
     execute(report + 1);
     busy = 1;
     return TRUE;
@@ -210,11 +219,8 @@ BOOL HidD_SetFeature(HANDLE handle, const uint8_t *report, uint32_t length)
 
 BOOL HidD_GetFeature(HANDLE handle, uint8_t *report, uint32_t length)
 {
-    int i = device_of(handle);
-    if (i < 0 || length != devices[i].feature || i != FLASH_DEVICE || report[0] != 0) {
-        if (i >= 0) errno = ERROR_INVALID_PARAMETER;
+    if (!is_flash_report(handle, report, length))
         return FALSE;
-    }
     memset(report + 1, 0, REPORT_LENGTH - 1);
     if (busy) report[1] = BUSY;
     else memcpy(report + 1, reply, sizeof reply);
