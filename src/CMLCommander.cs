@@ -111,7 +111,7 @@ namespace GenericHid {
             ushort end_address = (ushort)(startAddr + length);
             while (startAddr < end_address) {
                 blockID = (byte)(startAddr / BlockSize);  //Select the block
-                CmdFlashBlockOperation(blockID, FlashOperation.Read);
+                if (!CmdFlashBlockOperation(blockID, FlashOperation.Read)) return false;
                 
                 readAddr = (byte)(startAddr % BlockSize);    //Get the start address in the block
 
@@ -133,7 +133,7 @@ namespace GenericHid {
                         done = true;
                     }
 
-                    CmdTempBufSequentialRead(readAddr, len);
+                    if (!CmdTempBufSequentialRead(readAddr, len)) return false;
                     // ReadData holds only the latest chunk, so it is copied out before the next
                     // command.
                     for (int i = 0; i < len; i++) buffer[index + i] = ReadData[i];
@@ -192,7 +192,7 @@ namespace GenericHid {
                     index += len;
                     startAddr += len;
                 }
-                CmdFlashBlockOperation(blockId, FlashOperation.Write);   //Write data from Temp Buffer to Flash
+                if (!CmdFlashBlockOperation(blockId, FlashOperation.Write)) return false;   //Write data from Temp Buffer to Flash
             }
 
             ResultFile.WriteLine("Write Completed.");
@@ -357,7 +357,7 @@ namespace GenericHid {
                     InputReportBuffer[0] = ReportID; // always must set this first
                     success = MyHid.GetFeatureReport(hidHandle, ref InputReportBuffer);
                     if (success == true) {
-                        for (i = 1; i < InputReportBuffer.Length; i++) {
+                        for (i = 1; i < Math.Min(InputReportBuffer.Length, (ResponseBuffer.Length + 1)); i++) {
                             ResponseBuffer[i - 1] = InputReportBuffer[i];
                         }
                         // ErrorCode takes the second byte of the last successful poll.
@@ -433,10 +433,11 @@ namespace GenericHid {
 
                                     MyHid.Capabilities = MyHid.GetDeviceCapabilities(hidHandle);
                                     // The range is 8 - 1 = 7 up to 8 - 1 + 1 + 4 * 16 = 72 bytes.
-                                    // MaxDataLen leaves out the report ID byte.
+                                    // MaxDataLen leaves out the report ID byte and stays within
+                                    // the 8-byte message buffers.
                                     if (MyHid.Capabilities.FeatureReportByteLength >= (MAX_PACKET_LENGTH - 1)
                                         && MyHid.Capabilities.FeatureReportByteLength <= (MAX_PACKET_LENGTH - 1 + 1 + 4 * 16)) {
-                                        MaxDataLen = MyHid.Capabilities.FeatureReportByteLength - 1;
+                                        MaxDataLen = Math.Min(MyHid.Capabilities.FeatureReportByteLength - 1, MAX_PACKET_LENGTH);
                                         myDevicePathName = devicePathName[MemberIndex];
                                         // Capabilities and hidHandle must be set before these
                                         // commands, because Execute sizes its reports from

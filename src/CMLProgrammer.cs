@@ -69,7 +69,8 @@ namespace GenericHid
         private bool Compare()
         {
             byte[] verifyBuffer = new byte[LoadedDataSize];
-            cMLCommander.Read(cMLCommander.DataStartAddress, LoadedDataSize, verifyBuffer, 0);
+            if (!cMLCommander.Read(cMLCommander.DataStartAddress, LoadedDataSize, verifyBuffer, 0))
+                return Failed(6, "Verify failed");
             VerifyDataSize = verifyBuffer.Length;
             for (long i = 0; i < LoadedDataSize; i++) {
                 if (verifyBuffer[i] != LoadedBuffer[i])
@@ -106,7 +107,8 @@ namespace GenericHid
             if (!Connect())
                 return false;
             byte[] data = new byte[cMLCommander.DataSize];
-            cMLCommander.Read(cMLCommander.DataStartAddress, cMLCommander.DataSize, data, 0);
+            if (!cMLCommander.Read(cMLCommander.DataStartAddress, cMLCommander.DataSize, data, 0))
+                return Failed(1, "Device is not found");
             SetLoadedBuffer(data);
             return true;
         }

@@ -77,8 +77,8 @@ namespace GenericHid
                 if (!DeviceReady())
                     return;
                 byte[] data = new byte[commander.DataSize];
-                commander.Read(commander.DataStartAddress, commander.DataSize, data, 0);
-                if (dlgSaveFile.ShowDialog() == DialogResult.OK)
+                if (commander.Read(commander.DataStartAddress, commander.DataSize, data, 0)
+                    && dlgSaveFile.ShowDialog() == DialogResult.OK)
                     File.WriteAllBytes(dlgSaveFile.FileName, data);
             }
             catch (Exception ex) {

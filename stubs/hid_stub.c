@@ -9,7 +9,8 @@
  * when HID_DEVICE_ABSENT is set). The device answers the commands of CMLCommander.cs; its flash
  * of 24 blocks of 128 bytes lives in the file named by HID_DEVICE_FLASH (default
  * hid_device_flash.bin in the working directory). HID_DEVICE_WRITE_PROTECTED makes it refuse
- * sequential writes. No device notification is ever sent.
+ * sequential writes. HID_DEVICE_REPORT_LENGTH sets its feature report length (9 when unset, up
+ * to 72). No device notification is ever sent.
  */
 #include <errno.h>
 #include <stdint.h>
@@ -61,6 +62,7 @@ static const struct device devices[] = {
 
 /* The device's protocol, as the commanders speak it. */
 #define REPORT_LENGTH 9
+#define MAX_REPORT_LENGTH 72
 #define BUSY 0x80
 #define BLOCK_SIZE 128
 #define BLOCK_COUNT 24
@@ -71,11 +73,17 @@ static const struct device devices[] = {
 #define ERR_READ_ERROR 0x05
 #define ERR_UNKNOWN_COMMAND 0x06
 
-static uint8_t reply[REPORT_LENGTH - 1];
+static uint8_t reply[MAX_REPORT_LENGTH - 1];
 static int busy;
 static uint8_t temp_buffer[BLOCK_SIZE];
 static uint8_t write_address;
 static uintptr_t notification_count;
+
+static int report_length(void)
+{
+    const char *length = getenv("HID_DEVICE_REPORT_LENGTH");
+    return length ? atoi(length) : REPORT_LENGTH;
+}
 
 static int listed_count(void) { return getenv("HID_DEVICE_ABSENT") ? FLASH_DEVICE : FLASH_DEVICE + 1; }
 
@@ -132,8 +140,8 @@ static void execute(const uint8_t *message)
         else reply[0] = ERR_INVALID_ADDRESS;
         reply[1] = write_address;
         break;
-    case 0x84: /* sequential write: length, then up to 6 bytes at the write address */
-        if (length > REPORT_LENGTH - 3 || write_address + length > BLOCK_SIZE)
+    case 0x84: /* sequential write: length, then up to report length - 3 bytes at the write address */
+        if (length > report_length() - 3 || write_address + length > BLOCK_SIZE)
             reply[0] = ERR_INVALID_PARAMETER;
         else if (getenv("HID_DEVICE_WRITE_PROTECTED"))
             reply[0] = ERR_WRITE_ERROR;
@@ -143,8 +151,8 @@ static void execute(const uint8_t *message)
         }
         reply[1] = write_address;
         break;
-    case 0x85: /* sequential read: length, address; up to 7 bytes after the status byte */
-        if (length > REPORT_LENGTH - 2 || message[2] + length > BLOCK_SIZE)
+    case 0x85: /* sequential read: length, address; up to report length - 2 bytes after the status byte */
+        if (length > report_length() - 2 || message[2] + length > BLOCK_SIZE)
             reply[0] = ERR_INVALID_PARAMETER;
         else
             memcpy(reply + 1, temp_buffer + message[2], length);
@@ -190,7 +198,7 @@ int32_t HidP_GetCaps(const struct device *preparsed, HIDP_CAPS *caps)
     caps->UsagePage = preparsed->usage_page;
     caps->Usage = preparsed->usage;
     caps->InputReportByteLength = preparsed->input;
-    caps->FeatureReportByteLength = preparsed->feature;
+    caps->FeatureReportByteLength = preparsed->feature ? report_length() : 0;
     return HIDP_STATUS_SUCCESS;
 }
 
@@ -201,7 +209,7 @@ static int is_flash_report(HANDLE handle, const uint8_t *report, uint32_t length
 {
     int i = device_of(handle);
     if (i < 0) return FALSE;
-    if (i != FLASH_DEVICE || length != REPORT_LENGTH || report[0] != 0) {
+    if (i != FLASH_DEVICE || length != (uint32_t)report_length() || report[0] != 0) {
         errno = ERROR_INVALID_PARAMETER;
         return FALSE;
     }
@@ -221,9 +229,9 @@ BOOL HidD_GetFeature(HANDLE handle, uint8_t *report, uint32_t length)
 {
     if (!is_flash_report(handle, report, length))
         return FALSE;
-    memset(report + 1, 0, REPORT_LENGTH - 1);
+    memset(report + 1, 0, length - 1);
     if (busy) report[1] = BUSY;
-    else memcpy(report + 1, reply, sizeof reply);
+    else memcpy(report + 1, reply, length - 1);
     busy = 0;
     return TRUE;
 }

@@ -18,23 +18,47 @@ namespace GenericHid.Tests
             return (string)Common.lstResults.Items[Common.lstResults.Items.Count - 1];
         }
 
+        [Theory]
+        [InlineData(null)]
+        [InlineData("65")]
+        public void ShowsTheDeviceAndRoundTripsThroughItsCommander(string reportLength)
+        {
+            Environment.SetEnvironmentVariable("HID_DEVICE_REPORT_LENGTH", reportLength);
+            try {
+                using (frmMain window = new frmMain()) {
+                    window.Show();
+                    Assert.Equal("Device is found. PartNo = 1234, Version = 1.23 Revision = 5", LastLine());
+
+                    byte[] data = Enumerable.Range(0, 200).Select(i => (byte)(255 - i)).ToArray();
+                    window.commander.Write(window.commander.DataStartAddress, data.Length, data, 0);
+                    Assert.Equal("Write..", (string)Common.lstResults.Items[1]);
+                    Assert.Equal("Write Completed.", LastLine());
+
+                    byte[] back = new byte[data.Length];
+                    window.commander.Read(window.commander.DataStartAddress, back.Length, back, 0);
+                    Assert.Equal("Read..", (string)Common.lstResults.Items[3]);
+                    Assert.Equal("Read Completed.", LastLine());
+                    Assert.Equal(data, back);
+                }
+            }
+            finally {
+                Environment.SetEnvironmentVariable("HID_DEVICE_REPORT_LENGTH", null);
+            }
+        }
+
         [Fact]
-        public void ShowsTheDeviceAndRoundTripsThroughItsCommander()
+        public void ReadFailsWhenTheDeviceIsUnplugged()
         {
             using (frmMain window = new frmMain()) {
                 window.Show();
-                Assert.Equal("Device is found. PartNo = 1234, Version = 1.23 Revision = 5", LastLine());
-
-                byte[] data = Enumerable.Range(0, 200).Select(i => (byte)(255 - i)).ToArray();
-                window.commander.Write(window.commander.DataStartAddress, data.Length, data, 0);
-                Assert.Equal("Write..", (string)Common.lstResults.Items[1]);
-                Assert.Equal("Write Completed.", LastLine());
-
-                byte[] back = new byte[data.Length];
-                window.commander.Read(window.commander.DataStartAddress, back.Length, back, 0);
-                Assert.Equal("Read..", (string)Common.lstResults.Items[3]);
-                Assert.Equal("Read Completed.", LastLine());
-                Assert.Equal(data, back);
+                Environment.SetEnvironmentVariable("HID_DEVICE_ABSENT", "1");
+                try {
+                    Assert.False(window.commander.Read(window.commander.DataStartAddress, 10, new byte[10], 0));
+                    Assert.Equal("Read", LastLine());
+                }
+                finally {
+                    Environment.SetEnvironmentVariable("HID_DEVICE_ABSENT", null);
+                }
             }
         }
 
