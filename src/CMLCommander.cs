@@ -496,7 +496,7 @@ namespace GenericHid {
             }
             return success;
         }
-        public void DeviceInfoToString() {
+        public void WriteDeviceInfo() {
             ResultFile.WriteLine("PartNo: " + PartNumber.ToString("X"));
             // Version is stored in hundredths, so 123 prints as 1.23.
             ResultFile.WriteLine("Version: " + ((float)Version / 100).ToString("F"));

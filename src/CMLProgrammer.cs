@@ -59,7 +59,7 @@ namespace GenericHid
             cMLCommander.DataSize = GenericHid.DeviceList[0].DefaultDataSize;
             if (!cMLCommander.FindTheHid(GenericHid.DeviceList))
                 return Failed(1, "Device is not found");
-            cMLCommander.DeviceInfoToString();
+            cMLCommander.WriteDeviceInfo();
             return true;
         }
 
