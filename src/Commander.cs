@@ -456,8 +456,6 @@ namespace GenericHid
                     } while (!((myDeviceDetected || (MemberIndex == devicePathName.Length))));
                 }
                 if (myDeviceDetected) {
-                    // Here DeviceInfoToString returns the text for the result list instead of
-                    // writing a file.
                     Common.DisplayResultNextLine("Device is found. " + DeviceInfoToString());
                 }
                 else {
@@ -496,8 +494,7 @@ namespace GenericHid
         }
         public string DeviceInfoToString() {
             // Version is in hundredths, so 123 shows as 1.23.
-            String result = "PartNo = "+PartNumber.ToString("X")+", Version = "+((float)Version/100).ToString("F")+" Revision = "+Revision.ToString("D");
-            return result;
+            return "PartNo = "+PartNumber.ToString("X")+", Version = "+((float)Version/100).ToString("F")+" Revision = "+Revision.ToString("D");
         }
     }
 }
