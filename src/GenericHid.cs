@@ -161,8 +161,8 @@ namespace GenericHid
 
                 // Relative paths resolve against the working directory. Append creates the log if
                 // it is absent and places the report after the separator line.
-                Stream s1 = File.OpenRead("Result_Report_File.txt");
-                Stream s2 = new FileStream("Results_Log_File.txt", FileMode.Append, FileAccess.Write, FileShare.None);
+                Stream s1 = File.OpenRead(CMLCommander.conResultFileName);
+                Stream s2 = new FileStream(CMLCommander.conResultLogFileName, FileMode.Append, FileAccess.Write, FileShare.None);
 
                 s1.CopyTo(s2);
                 s1.Close();
